@@ -12,6 +12,21 @@ public sealed record Withdrawal(
 	long Epoch,
 	[Range(1, long.MaxValue)] long Sequence
 );
+/// <summary>
+/// One signed upload of this installation's listings and admin roster; the sequence follows the
+/// same rules as a withdrawal's.
+/// </summary>
+public sealed record Publication(
+	[Range(1, 1)] int SchemaVersion,
+	[StringLength(64)] string InstallationId,
+	long Epoch,
+	[Range(1, long.MaxValue)] long Sequence,
+	int ListingCount,
+	string SentAtUtc,
+	[StringLength(32)] string Nonce,
+	Admin[] Admins,
+	Listing[] Listings
+);
 public sealed record Admin(
 	[Required, StringLength(64)] string Provider,
 	[Required, StringLength(64)] string Subject

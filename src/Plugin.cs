@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using NLog;
 using Sandbox;
-using Sandbox.Game.Managers;
 using Sandbox.Game.World;
 using Sandbox.ModAPI;
 using Torch;
@@ -138,7 +137,7 @@ public sealed class Plugin : TorchPluginBase, IWpfPlugin
     {
         // Directory errors log privacy-safe detail; each accepted listing waits 30 s.
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
-            { BaseAddress = new Uri("https://directory.example/"), Timeout = TimeSpan.FromSeconds(15) };
+            { BaseAddress = new Uri(Environment.GetEnvironmentVariable("SERVERLIST_DIRECTORY") ?? "https://directory.example/"), Timeout = TimeSpan.FromSeconds(15) };
         Publisher? publisher = null;
         try
         {

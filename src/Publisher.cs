@@ -143,10 +143,11 @@ namespace GarroTia.ServerList.Torch
                 // obtain the credential.
                 cipher.Init(false, key.Private);
                 var encrypted = Convert.FromBase64String(response.EncryptedUploadToken);
-                credential = Encoding.ASCII.GetString(cipher.ProcessBlock(encrypted, 0, encrypted.Length));
+                var decrypted = Encoding.ASCII.GetString(cipher.ProcessBlock(encrypted, 0, encrypted.Length));
                 // The decrypted token must be exactly 64 ASCII characters or enrollment fails.
-                if (credential.Length != 64)
+                if (decrypted.Length != 64)
                     throw new InvalidDataException("Invalid enrollment credential.");
+                credential = decrypted;
             }
 
             // A null listing means withdraw; otherwise the listing is copied with this
