@@ -21,8 +21,8 @@ public sealed class MyPlayerCollection
 {
     public List<MyPlayer> All { get; } = [];
 
-    public void GetPlayers(List<IMyPlayer> players, Func<IMyPlayer, bool>? collect = null) =>
-        players.AddRange(All.Where(player => collect?.Invoke(player) ?? true));
+    public void GetPlayers(List<IMyPlayer> players, Func<IMyPlayer, bool> collect) =>
+        players.AddRange(All.Where(collect));
 }
 
 public sealed class MyPhysics
