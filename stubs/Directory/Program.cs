@@ -11,7 +11,6 @@ builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 var app = builder.Build();
 var tokens = new ConcurrentDictionary<string, string>();
 var accepted = new Dictionary<string, (long Epoch, long Sequence)>();
-var listings = new ConcurrentDictionary<string, Listing>();
 
 app.MapPost("v1/installations/enroll", (Enrollment enrollment) =>
 {
@@ -47,14 +46,10 @@ IResult Accept(HttpRequest request, Upload upload, string kind)
     }
     var line = $"{kind} {installation} epoch {upload.Epoch} sequence {upload.Sequence}";
     if (upload.Listings is [var listing, ..])
-    {
-        listings[installation] = listing;
         line += $": \"{listing.Name}\" {listing.PublicHost}:{listing.PublicPort}"
             + $" players {listing.PlayersOnline}/{listing.MaxPlayers} sim {listing.SimSpeed}"
             + $" cluster {listing.Cluster?.Kind} {listing.Cluster?.Online}/{listing.Cluster?.Total}"
             + $" admins {upload.Admins?.Length}";
-    }
-    else listings.TryRemove(installation, out _);
     Console.WriteLine(line);
     return Results.Ok();
 }
