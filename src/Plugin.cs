@@ -89,9 +89,9 @@ public sealed class Plugin : TorchPluginBase, IWpfPlugin
             // A listing is captured at most every 15 seconds, and config or session changes reset
             // this early.
             nextCapture = now.AddSeconds(15);
-            var private_ = config!.Data;
-            if (!private_.Enabled) { outbound = null; return; }
-            var name = string.IsNullOrWhiteSpace(private_.Name) ? MySandboxGame.ConfigDedicated.ServerName : private_.Name;
+            var settings = config!.Data;
+            if (!settings.Enabled) { outbound = null; return; }
+            var name = string.IsNullOrWhiteSpace(settings.Name) ? MySandboxGame.ConfigDedicated.ServerName : settings.Name;
             // Only 17-digit numeric ids are kept as Steam ids. Anything else in the admin list is
             // skipped.
             var admins = MySandboxGame.ConfigDedicated.Administrators
@@ -99,8 +99,8 @@ public sealed class Plugin : TorchPluginBase, IWpfPlugin
                 .Distinct()
                 .Select(id => new Admin("Steam", id)).ToArray();
             // The website accepts 1-100 admins; refresh later instead of publishing missing access.
-            if (admins.Length is < 1 or > 100 || string.IsNullOrWhiteSpace(name) || name.Length > 128 || !ValidHost(private_.PublicHost)
-                || private_.PublicPort is < 1 or > 65535) { outbound = null; return; }
+            if (admins.Length is < 1 or > 100 || string.IsNullOrWhiteSpace(name) || name.Length > 128 || !ValidHost(settings.PublicHost)
+                || settings.PublicPort is < 1 or > 65535) { outbound = null; return; }
             var players = new List<IMyPlayer>();
             MyAPIGateway.Players.GetPlayers(players, player => !player.IsBot);
             Cluster? cluster = null;
@@ -109,7 +109,7 @@ public sealed class Plugin : TorchPluginBase, IWpfPlugin
                 try { nexus.RequestTopology(); cluster = nexus.Capture(); }
                 catch (Exception exception) { cluster = new("Nexus", null, null); Log.Warn("Nexus status unavailable ({0}).", exception.GetType().Name); }
             }
-            var listing = new Listing(string.Empty, name, private_.PublicHost, private_.PublicPort, now, true,
+            var listing = new Listing(string.Empty, name, settings.PublicHost, settings.PublicPort, now, true,
                 players.Count, MySession.Static.MaxPlayers, Wire.Speed(MyAPIGateway.Physics.ServerSimulationRatio),
                 "Torch", cluster);
             // On a Nexus cluster, one instance's players and sim speed would misstate the whole
