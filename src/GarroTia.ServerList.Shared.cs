@@ -15,7 +15,7 @@ namespace GarroTia.ServerList.Torch
         {
             // NaN, infinities and negatives become null so they are omitted or sent as null;
             // values above 1 are clamped, so 2.5 becomes 1.
-            return float.IsNaN(value) || float.IsInfinity(value) || value < 0f ? (float?)null : Math.Min(value, 1f);
+            return float.IsNaN(value) || float.IsInfinity(value) || value < 0f ? null : Math.Min(value, 1f);
         }
 
     }

@@ -26,7 +26,7 @@ namespace GarroTia.ServerList.Torch
 
         private readonly FileStream processLock;
 
-        private readonly Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair key;
+        private readonly AsymmetricCipherKeyPair key;
 
         private readonly long epoch;
 
@@ -62,7 +62,7 @@ namespace GarroTia.ServerList.Torch
                     InstallationId = saved[0];
                     ListingId = saved[1];
                     using var reader = File.OpenText(keyPath);
-                    key = (Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)new PemReader(reader).ReadObject();
+                    key = (AsymmetricCipherKeyPair)new PemReader(reader).ReadObject();
                 }
                 else if (File.Exists(keyPath))
                 {
@@ -153,10 +153,10 @@ namespace GarroTia.ServerList.Torch
             // A null listing means withdraw; otherwise the listing is copied with this
             // installation's persisted ListingId.
             object payload = listing == null
-                ? new Withdrawal(1, InstallationId, epoch, next) as object
+                ? new Withdrawal(1, InstallationId, epoch, next)
                 : new Publication(1, InstallationId, epoch, next, 1, DateTimeOffset.UtcNow.ToString("O"), new string('0', 32),
                     admins, new[] { listing with { ListingId = ListingId } });
-            using var response2 = await SendJsonAsync(listing == null ? HttpMethod.Post : HttpMethod.Put,
+            using var reply = await SendJsonAsync(listing == null ? HttpMethod.Post : HttpMethod.Put,
                 listing == null ? "v1/torch/withdraw" : "v1/torch/publication", payload, token);
         }
 
